@@ -92,7 +92,7 @@ namespace Lib.Log
         /// visited list ends the loop if an inner exception points back to one already printed. A
         /// null exception gives an empty string.
         /// </summary>
-        public static string GetException(Exception e)
+        public static string GetException(this Exception e)
         {
             if (e == null) return "";
             var builder = new StringBuilder("\r\n\r\n[" + e.GetType().Name + "]\r\n");
