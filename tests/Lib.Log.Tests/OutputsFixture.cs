@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Lib.Log;
 using Newtonsoft.Json.Linq;
 using RabbitMQ.Client;
 using Xunit;
