@@ -13,9 +13,10 @@ namespace Lib.Log
         private readonly string _categoryName;
         /// <summary>
         /// Static, built by the first constructor call and never rebuilt. Later instances' path,
-        /// broker and level arguments are ignored.
+        /// broker and level arguments are ignored. Built under WriterLock, so only one list is made.
         /// </summary>
         private static WriterList _writer;
+        private static readonly object WriterLock = new object();
 
         public LogWrapper(string categoryName,
             bool isConsoleWrite, string nLogSavePath, string brokerList, string topicName, string clientTag,
@@ -24,23 +25,26 @@ namespace Lib.Log
         {
             // Outputs are added in the order console, file, queue, and messages are written in
             // that same order.
-            if (_writer == null)
+            lock (WriterLock)
             {
-                var writers = new List<IWriter>();
+                if (_writer == null)
+                {
+                    var writers = new List<IWriter>();
 
-                //添加控制台输出
-                if (isConsoleWrite)
-                    writers.Add(new ConsoleWriter(consoleMinLevel.Convert(), consoleMaxLevel.Convert()));
+                    //添加控制台输出
+                    if (isConsoleWrite)
+                        writers.Add(new ConsoleWriter(consoleMinLevel.Convert(), consoleMaxLevel.Convert()));
 
-                //添加本地输出
-                if (!string.IsNullOrEmpty(nLogSavePath))
-                    writers.Add(new NLogWriter(nLogSavePath, minLevel.Convert(), maxLevel.Convert()));
+                    //添加本地输出
+                    if (!string.IsNullOrEmpty(nLogSavePath))
+                        writers.Add(new NLogWriter(nLogSavePath, minLevel.Convert(), maxLevel.Convert()));
 
-                //添加rabbit输出
-                if (!string.IsNullOrEmpty(brokerList))
-                    writers.Add(new RabbitWriter(project, environment, brokerList, topicName, clientTag, processId, userName, password, virtualHost, port));
+                    //添加rabbit输出
+                    if (!string.IsNullOrEmpty(brokerList))
+                        writers.Add(new RabbitWriter(project, environment, brokerList, topicName, clientTag, processId, userName, password, virtualHost, port));
 
-                _writer = new WriterList(writers);
+                    _writer = new WriterList(writers);
+                }
             }
 
             // The category is the only per-instance state.

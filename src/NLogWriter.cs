@@ -96,16 +96,17 @@ namespace Lib.Log
             }
 
             config.AddTarget(CreateFileTarget(categoryName));
-            // The rule matches only this exact category name and uses this writer's level range.
-            config.AddRule(_minLevel, _maxLevel, categoryName, categoryName);
+            // The target and the logger are named by the file path, so writers with other save
+            // paths get their own; the rule matches only that name and uses this writer's level range.
+            config.AddRule(_minLevel, _maxLevel, GetSavePath(categoryName), GetSavePath(categoryName));
             NLog.LogManager.Configuration = config;
-            return NLog.LogManager.GetLogger(categoryName);
+            return NLog.LogManager.GetLogger(GetSavePath(categoryName));
         }
 
         private FileTarget CreateFileTarget(string categoryName)
         {
             var fileTarget = new FileTarget();
-            fileTarget.Name = categoryName;
+            fileTarget.Name = GetSavePath(categoryName);
             fileTarget.FileName = GetSavePath(categoryName);
             // The layout is just the message because Helper.GetMsg already adds the time, level
             // and thread.

@@ -24,8 +24,10 @@ namespace Lib.Log
         /// <summary>
         /// Static: opened by the first instance with that instance's host and credentials, then
         /// shared by all later instances. An unreachable broker throws from the constructor.
+        /// Opening and publishing are guarded by ChannelLock, as a channel is not thread-safe.
         /// </summary>
         private static IModel _channel;
+        private static readonly object ChannelLock = new object();
         private readonly string _project;
         private readonly string _environment;
         private readonly string _clientTag;
@@ -35,11 +37,14 @@ namespace Lib.Log
             string clientTag, string processId, string userName, string password, string virtualHost, int port)
         {
             _topicName = topicName;
-            if (_channel == null)
+            lock (ChannelLock)
             {
-                var factory = new ConnectionFactory() { HostName = brokerList, UserName = userName, Password = password, VirtualHost = virtualHost, Port = port };
-                var connection = factory.CreateConnection();
-                _channel = connection.CreateModel();
+                if (_channel == null)
+                {
+                    var factory = new ConnectionFactory() { HostName = brokerList, UserName = userName, Password = password, VirtualHost = virtualHost, Port = port };
+                    var connection = factory.CreateConnection();
+                    _channel = connection.CreateModel();
+                }
             }
 
             _project = project;
@@ -71,7 +76,10 @@ namespace Lib.Log
             var body = Encoding.UTF8.GetBytes(message);
             // The topic name is the exchange, the routing key is empty, and no message properties
             // are set.
-            _channel.BasicPublish(_topicName, "", false, null, body);
+            lock (ChannelLock)
+            {
+                _channel.BasicPublish(_topicName, "", false, null, body);
+            }
         }
 
 
