@@ -63,8 +63,8 @@ namespace Lib.Log
                 if (!Loggers.TryGetValue(GetSavePath(categoryName), out log))
                 {
                     log = AddFileTarget(categoryName);
-                    // The start marker is written at the triggering message's level, so the
-                    // category's level rule lets it through, and carries no exception.
+                    // The start marker is written at the triggering message's level, so it passes
+                    // the level rule whenever that message does, and carries no exception.
                     Loggers[GetSavePath(categoryName)] = log;
                     //写入日志第一行
                     Log(log, logLevel, Helper.GetMsg(logLevel, Helper.StartMsg, null));
