@@ -24,8 +24,8 @@ namespace Lib.Log
         {
             var time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
             var level = logLevel.Name.Substring(0, 1);
-            var pid = GetThreadId();
-            return time + " " + level + " " + pid + " " + msg + GetException(ex);
+            var threadId = GetThreadId();
+            return time + " " + level + " " + threadId + " " + msg + GetException(ex);
         }
 
         /// <summary>
