@@ -110,12 +110,7 @@ namespace Microsoft.Extensions.Logging
             Console.WriteLine(empty + section.Key + ":" + section.Value);
             foreach (var child in section.GetChildren())
             {
-                // Restoring the indent keeps siblings at the same depth instead of drifting
-                // further right.
-                var old = empty;
-                empty += "    ";
-                child.PrintSection(empty);
-                empty = old;
+                child.PrintSection(empty + "    ");
             }
         }
 
